@@ -6,10 +6,10 @@ namespace VELLENO.WIN._002
     public class Helper
     {
         /// <summary>
-        /// Relative path to the native module that all imports below bind to. The module is loaded
-        /// on the first call.
+        /// Path of the native module that all imports below bind to, relative to the program's
+        /// folder. The module is loaded on the first call.
         /// </summary>
-        private const string MC_DLL = @"\RefDll\RDMC_A600.dll";
+        private const string MC_DLL = @"RefDll\RDMC_A600.dll";
 
 
         /*Start the RD Server here. Should be called at the time of service startup. Ideally we should call the init() only. and rest of the functions will be invoked by the init() based on the next_action parameter.*/
@@ -78,5 +78,58 @@ namespace VELLENO.WIN._002
         internal static extern int uidai_cert_update_status(string nextAction);
         [DllImport(MC_DLL, EntryPoint = "uidai_cert_force_update", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         internal static extern int uidai_cert_force_update([Out] IntPtr nextAction);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public int cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice;
+            public int fdwRevocationChecks;
+            public int dwUnionChoice;
+            public IntPtr pFile;
+            public int dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        /*Windows' check of a file's own signature, with the generic verify action*/
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WinTrustData pWVTData);
+
+        /// <summary>
+        /// True when the file's hash still matches its signature and the signature is trusted. A
+        /// file changed after signing fails here, though its signer certificate still reads the same.
+        /// </summary>
+        internal static bool VerifyFileSignature(string fileName)
+        {
+            WinTrustFileInfo fileInfo = new WinTrustFileInfo { cbStruct = Marshal.SizeOf(typeof(WinTrustFileInfo)), pcwszFilePath = fileName };
+            IntPtr pFile = Marshal.AllocHGlobal(fileInfo.cbStruct);
+            Marshal.StructureToPtr(fileInfo, pFile, false);
+            try
+            {
+                // UI choice 2 shows no UI; union choice 1 names a file.
+                WinTrustData data = new WinTrustData { cbStruct = Marshal.SizeOf(typeof(WinTrustData)), dwUIChoice = 2, dwUnionChoice = 1, pFile = pFile };
+                return WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), ref data) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(pFile, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(pFile);
+            }
+        }
     }
 }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Management;
 using System.ServiceProcess;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.Windows.Forms;
@@ -313,8 +314,7 @@ namespace VELLENO.WIN._002
                         case "DEVICE_NOT_REGISTERED":
                             NotifyUserDeviceNotRegd();
                             TimeSpan t = TimeSpan.FromMinutes(15);
-                            // This blocks the WMI callback thread for 15 minutes. It also requires
-                            // waitHandle to already have been created by DoWork.
+                            // This blocks the WMI callback thread for 15 minutes.
                             DetachDeviceAndTryAgain(t);
                             bContinue = false;
                             break;
@@ -326,6 +326,11 @@ namespace VELLENO.WIN._002
                             {
                                nextAction = "KEY_ROTATION";
                             }
+                            break;
+                        default:
+                            // invalid action
+                            log.Info("Next action is null, stopping RD Service.");
+                            bContinue = false;
                             break;
                     }
                     // if bContinue is false stop RD Service
@@ -456,8 +461,8 @@ namespace VELLENO.WIN._002
                 {
                     try
                     {
-                        // waitHandle must be assigned before ProcessMC runs.
-                        // DetachDeviceAndTryAgain and the success wait both use it.
+                        // waitHandle is assigned before ProcessMC runs.
+                        // DetachDeviceAndTryAgain waits on it.
                         waitHandle = new EventWaitHandle(false, EventResetMode.ManualReset);
                         if (initRes == 0)
                         {                            
@@ -648,6 +653,10 @@ namespace VELLENO.WIN._002
             }
             catch
             {
+            }
+            finally
+            {
+                service.Dispose();
             }
         }
         // Returns -1 if the attach device failed
@@ -890,9 +899,10 @@ namespace VELLENO.WIN._002
         }
 
         /// <summary>
-        /// Accepts a file only if its signer's issuer contains one of the two issuer substrings and
-        /// its subject contains the expected subject substring. The chain must also build with
-        /// online revocation checks. Any exception returns false.
+        /// Accepts a file only if its own signature is intact and trusted, its signer's issuer
+        /// contains one of the two issuer substrings and its subject contains the expected subject
+        /// substring. The chain must also build with online revocation checks. Any exception
+        /// returns false.
         /// </summary>
         public static bool ValidateAssembly(string assemblyName)
         {
@@ -916,7 +926,7 @@ namespace VELLENO.WIN._002
                     || (cert2.IssuerName.Name.ToString().ToLower().Contains("sectigo")
                       && cert2.SubjectName.Name.ToString().ToLower().Contains(suba)))
                 {
-                    if (ch.Build(cert2))
+                    if (ch.Build(cert2) && Helper.VerifyFileSignature(assemblyName))
                     {
                         bStatus = true;
                     }
@@ -943,7 +953,8 @@ namespace VELLENO.WIN._002
                 string fPath = System.IO.Path.Combine(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "DownloadSW"), "Installer.zip");
                 NotifyIcon downloadNotifyIcon = new NotifyIcon();
                 // The icon must be visible before ShowBalloonTip, or the balloon is not shown. The
-                // icon disposes itself once the balloon closes.
+                // calling threads run no message loop, so BalloonTipClosed may never fire: the icon
+                // is disposed once the balloon's time has passed.
                 downloadNotifyIcon.Visible = true;
                 downloadNotifyIcon.Icon = SystemIcons.Information;
                 downloadNotifyIcon.ShowBalloonTip(30000, "Software Update", "Please uninstall the RD Service software (VELLENO.WIN.002) and install it from the following path " + fPath, ToolTipIcon.Info);
@@ -953,6 +964,7 @@ namespace VELLENO.WIN._002
                     thisIcon.Visible = false;
                     thisIcon.Dispose();
                 };
+                Task.Delay(30000).ContinueWith(task => downloadNotifyIcon.Dispose());
                 // Stops the Windows service after the user is told to reinstall. Waits at most 10
                 // seconds.
                 StopService("Ixveren Aratek A600 RD Service", 10000);
@@ -977,6 +989,7 @@ namespace VELLENO.WIN._002
                     thisIcon.Visible = false;
                     thisIcon.Dispose();
                 };
+                Task.Delay(30000).ContinueWith(task => downloadNotifyIcon.Dispose());
             }
             catch (Exception ex)
             {
@@ -998,6 +1011,7 @@ namespace VELLENO.WIN._002
                     thisIcon.Visible = false;
                     thisIcon.Dispose();
                 };
+                Task.Delay(60000).ContinueWith(task => downloadNotifyIcon.Dispose());
             }
             catch (Exception ex)
             {
@@ -1019,6 +1033,7 @@ namespace VELLENO.WIN._002
                     thisIcon.Visible = false;
                     thisIcon.Dispose();
                 };
+                Task.Delay(60000).ContinueWith(task => downloadNotifyIcon.Dispose());
             }
             catch (Exception ex)
             {
@@ -1027,13 +1042,17 @@ namespace VELLENO.WIN._002
         }
 
         /// <summary>
-        /// waitHandle must already be assigned. Nothing signals it, so the full waitTime always
-        /// elapses.
+        /// Nothing signals waitHandle, so the full waitTime always elapses. The handle is created
+        /// here when DoWork has not assigned it yet.
         /// </summary>
         public static void DetachDeviceAndTryAgain(TimeSpan waitTime)
         {
             //First detach the device, then wait for the given time
             ProcessDetach();
+            if (waitHandle == null)
+            {
+                waitHandle = new EventWaitHandle(false, EventResetMode.ManualReset);
+            }
             waitHandle.Reset();
             waitHandle.WaitOne(waitTime);
         }
@@ -1052,6 +1071,7 @@ namespace VELLENO.WIN._002
                     thisIcon.Visible = false;
                     thisIcon.Dispose();
                 };                
+                Task.Delay(30000).ContinueWith(task => downloadNotifyIcon.Dispose());
             }
             catch (Exception ex)
             {
@@ -1086,6 +1106,7 @@ namespace VELLENO.WIN._002
                     thisIcon.Visible = false;
                     thisIcon.Dispose();
                 };
+                Task.Delay(60000).ContinueWith(task => downloadNotifyIcon.Dispose());
             }
             catch (Exception ex)
             {

@@ -1,4 +1,7 @@
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace VELLENO.WIN._002.Tests
@@ -37,17 +40,35 @@ namespace VELLENO.WIN._002.Tests
         }
 
         [Fact]
+        public void AttachNewDeviceEndsOnAnUnlistedAction()
+        {
+            StandInRun.AssertCallsFollowScript(() =>
+            {
+                using (var watcher = new Program.HardwareWatcher())
+                {
+                    watcher.AttachNewDevice("KEY_ROTATION");
+                }
+            }, "Key_Rotation UNKNOWN");
+        }
+
+        [Fact]
         public void DoSoftwareUpdateStopsTheRunningService()
         {
             StandInRun run = new StandInRun();
             string service = Path.Combine(run.Services, "Ixveren Aratek A600 RD Service");
             File.WriteAllText(service, "");
+            Form[] shown = Application.OpenForms.Cast<Form>().ToArray();
             using (var watcher = new Program.HardwareWatcher())
             {
                 Assert.False(watcher.AttachNewDevice("DO_SOFTWARE_UPDATE"));
             }
 
             Assert.False(File.Exists(service));
+            // Under Mono a tray icon is a form; the balloon's icon goes once its 30 seconds pass,
+            // though this thread runs no message loop.
+            Form balloon = Application.OpenForms.Cast<Form>().Except(shown).Single();
+            Thread.Sleep(31000);
+            Assert.True(balloon.IsDisposed);
         }
     }
 }

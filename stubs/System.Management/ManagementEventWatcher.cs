@@ -62,6 +62,7 @@ namespace System.Management
     public class ManagementEventWatcher : IDisposable
     {
         private readonly ManualResetEvent stopped = new ManualResetEvent(false);
+        private Thread poller;
 
         public event EventArrivedEventHandler EventArrived;
 
@@ -76,7 +77,7 @@ namespace System.Management
             string folder = Environment.GetEnvironmentVariable("WMI_PNP_DEVICES");
             bool creation = Query.EventClassName.Equals("__InstanceCreationEvent", StringComparison.OrdinalIgnoreCase);
             Dictionary<string, ManagementBaseObject> devices = ReadDevices(folder);
-            Thread poller = new Thread(() =>
+            poller = new Thread(() =>
             {
                 while (!stopped.WaitOne(Query.WithinInterval))
                 {
@@ -95,9 +96,16 @@ namespace System.Management
             poller.Start();
         }
 
+        /// <summary>
+        /// Returns once an event being handled has been handled, so that no handler runs on after.
+        /// </summary>
         public void Dispose()
         {
             stopped.Set();
+            if (poller != null && poller != Thread.CurrentThread)
+            {
+                poller.Join();
+            }
         }
 
         private static Dictionary<string, ManagementBaseObject> ReadDevices(string folder)

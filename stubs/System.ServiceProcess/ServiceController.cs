@@ -12,7 +12,7 @@ namespace System.ServiceProcess
         Running = 4
     }
 
-    public class ServiceController
+    public class ServiceController : ComponentModel.Component
     {
         private readonly string serviceName;
         private readonly string serviceFile;
