@@ -165,15 +165,15 @@ namespace VELLENO.WIN._002
                     // the token after the first "PID".
                     string hardwareId = string.Join("|", (string[])q["HardwareID"]);
                     string[] hardwareIdArray = hardwareId.Split(new string[] { "\\" , "|" , "&" , "_" }, StringSplitOptions.None);
-                    int arrIndex = Array.IndexOf(hardwareIdArray, "VID");
+                    int vidIdx = Array.IndexOf(hardwareIdArray, "VID");
                     int pidIdx = Array.IndexOf(hardwareIdArray, "PID");
                     string pid = "";
                     string vid = "";
-                    if (arrIndex > -1)
+                    if (vidIdx > -1)
                     {
                         // If "VID" is the last token, the index is out of range. The outer catch
                         // then logs the error and ignores the event.
-                        vid = hardwareIdArray[arrIndex + 1];
+                        vid = hardwareIdArray[vidIdx + 1];
                     }
                     if (pidIdx > -1)
                     {
@@ -206,13 +206,13 @@ namespace VELLENO.WIN._002
                     }
                     string hardwareId = string.Join("|", (string[])q["HardwareID"]);
                     string[] hardwareIdArray = hardwareId.Split(new string[] {"\\", "|", "&", "_"}, StringSplitOptions.None);
-                    int arrIndex = Array.IndexOf(hardwareIdArray, "VID");
+                    int vidIdx = Array.IndexOf(hardwareIdArray, "VID");
                     int pidIdx = Array.IndexOf(hardwareIdArray, "PID");
                     string pid = "";
                     string vid = "";
-                    if (arrIndex > -1)
+                    if (vidIdx > -1)
                     {
-                        vid = hardwareIdArray[arrIndex + 1];
+                        vid = hardwareIdArray[vidIdx + 1];
                     }
                     if (pidIdx > -1)
                     {
@@ -234,20 +234,20 @@ namespace VELLENO.WIN._002
                     {
                         // -5 stays only if ProcessAttach itself throws. ProcessAttach already
                         // catches native errors and returns -10.
-                        int attachQ = -5;
+                        int attachStatus = -5;
                         try
                         {
-                            attachQ = Program.ProcessAttach();
+                            attachStatus = Program.ProcessAttach();
                             // if device failed to attach, wait for 25 secs and try attaching. Max retry for 5 times.
-                            if (attachQ == -1)
+                            if (attachStatus == -1)
                             {
                                 // A first attempt plus up to 5 retries 5 seconds apart gives at
                                 // most 25 seconds of waiting.
                                 for (int i = 0; i < 5; i++)
                                 {
                                     Thread.Sleep(5000);
-                                    attachQ = Program.ProcessAttach();
-                                    if (attachQ != -1)
+                                    attachStatus = Program.ProcessAttach();
+                                    if (attachStatus != -1)
                                         break;
                                 }
                             }
@@ -259,15 +259,15 @@ namespace VELLENO.WIN._002
 
                         // -10 also comes back when the native attach threw. Either way, key
                         // rotation runs through AttachNewDevice.
-                        if (attachQ == -10)
+                        if (attachStatus == -10)
                         {
                             AttachNewDevice("KEY_ROTATION");
                         }
 
                         //detach if attach is not successful, as RD Service wont work.
-                        if (attachQ == -1)
+                        if (attachStatus == -1)
                         {
-                            attachQ = Program.ProcessDetach();                            
+                            attachStatus = Program.ProcessDetach();                            
                         }                        
                     }
                 }
@@ -527,11 +527,11 @@ namespace VELLENO.WIN._002
                 string nextAction = string.Empty; //next_action value recd from Init()
                 // The native side writes a NUL-terminated ANSI string into this 100-byte buffer.
                 // The string must fit in 100 bytes, including the terminator.
-                IntPtr next_Action = Marshal.AllocHGlobal(100);
+                IntPtr next_a = Marshal.AllocHGlobal(100);
                 try
                 {
-                    Helper.Init(next_Action);
-                    nextAction = Marshal.PtrToStringAnsi(next_Action);
+                    Helper.Init(next_a);
+                    nextAction = Marshal.PtrToStringAnsi(next_a);
                     log.Info("Next action Return from Init : " + nextAction);
                 }
                 catch (Exception ex)
@@ -542,7 +542,7 @@ namespace VELLENO.WIN._002
                 }
                 finally
                 {
-                    Marshal.FreeHGlobal(next_Action);
+                    Marshal.FreeHGlobal(next_a);
                 }
 
                 if(nextAction == "INIT_RETRY")
@@ -601,11 +601,11 @@ namespace VELLENO.WIN._002
                             restartInit = true;
                             break;
                         case "NO_ACTION_NECESSARY":
-                            int fInitForceUp = 0;
-                            fInitForceUp = DoUIDAICertForceUpdate();
+                            int forceUpdateStatus = 0;
+                            forceUpdateStatus = DoUIDAICertForceUpdate();
                             // A nonzero force-update status repeats this case every 5 seconds
                             // until it returns 0.
-                            if (fInitForceUp != 0)
+                            if (forceUpdateStatus != 0)
                             {                                
                                 nextAction = "NO_ACTION_NECESSARY";
                                 Thread.Sleep(5000);
@@ -768,12 +768,12 @@ namespace VELLENO.WIN._002
         {
             IntPtr next_a = Marshal.AllocHGlobal(100);
             string cert_Action = string.Empty;
-            int initStatus = -10;
+            int forceUpdateStatus = -10;
             try
             {
-                // initStatus stays -10 on an exception. ProcessMC then treats it as nonzero and
-                // retries.
-                initStatus = Helper.uidai_cert_force_update(next_a);
+                // forceUpdateStatus stays -10 on an exception. ProcessMC then treats it as nonzero
+                // and retries.
+                forceUpdateStatus = Helper.uidai_cert_force_update(next_a);
                 cert_Action = Marshal.PtrToStringAnsi(next_a);
                 log.Info("Next action Return from uidai_cert_force_update : " + cert_Action);
             }
@@ -785,7 +785,7 @@ namespace VELLENO.WIN._002
             {
                 Marshal.FreeHGlobal(next_a);
             }
-            return initStatus;
+            return forceUpdateStatus;
         }
 
         /// <summary>
@@ -979,17 +979,17 @@ namespace VELLENO.WIN._002
         {
             try
             {
-                NotifyIcon downloadNotifyIcon = new NotifyIcon();
-                downloadNotifyIcon.Visible = true;
-                downloadNotifyIcon.Icon = SystemIcons.Information;
-                downloadNotifyIcon.ShowBalloonTip(30000, "System Time Update", "Please update the system time and wait for few minutes...", ToolTipIcon.Info);
-                downloadNotifyIcon.BalloonTipClosed += (sender, e) =>
+                NotifyIcon notifyIcon = new NotifyIcon();
+                notifyIcon.Visible = true;
+                notifyIcon.Icon = SystemIcons.Information;
+                notifyIcon.ShowBalloonTip(30000, "System Time Update", "Please update the system time and wait for few minutes...", ToolTipIcon.Info);
+                notifyIcon.BalloonTipClosed += (sender, e) =>
                 {
                     var thisIcon = (NotifyIcon)sender;
                     thisIcon.Visible = false;
                     thisIcon.Dispose();
                 };
-                Task.Delay(30000).ContinueWith(task => downloadNotifyIcon.Dispose());
+                Task.Delay(30000).ContinueWith(task => notifyIcon.Dispose());
             }
             catch (Exception ex)
             {
@@ -1001,17 +1001,17 @@ namespace VELLENO.WIN._002
         {
             try
             {
-                NotifyIcon downloadNotifyIcon = new NotifyIcon();
-                downloadNotifyIcon.Visible = true;
-                downloadNotifyIcon.Icon = SystemIcons.Information;
-                downloadNotifyIcon.ShowBalloonTip(60000, "Ixveren Aratek A600 RD Service", "RD Service started successfully.", ToolTipIcon.Info);
-                downloadNotifyIcon.BalloonTipClosed += (sender, e) =>
+                NotifyIcon notifyIcon = new NotifyIcon();
+                notifyIcon.Visible = true;
+                notifyIcon.Icon = SystemIcons.Information;
+                notifyIcon.ShowBalloonTip(60000, "Ixveren Aratek A600 RD Service", "RD Service started successfully.", ToolTipIcon.Info);
+                notifyIcon.BalloonTipClosed += (sender, e) =>
                 {
                     var thisIcon = (NotifyIcon)sender;
                     thisIcon.Visible = false;
                     thisIcon.Dispose();
                 };
-                Task.Delay(60000).ContinueWith(task => downloadNotifyIcon.Dispose());
+                Task.Delay(60000).ContinueWith(task => notifyIcon.Dispose());
             }
             catch (Exception ex)
             {
@@ -1023,17 +1023,17 @@ namespace VELLENO.WIN._002
         {
             try
             {
-                NotifyIcon downloadNotifyIcon = new NotifyIcon();
-                downloadNotifyIcon.Visible = true;
-                downloadNotifyIcon.Icon = SystemIcons.Information;
-                downloadNotifyIcon.ShowBalloonTip(60000, "Ixveren Aratek A600 RD Service", "The RD Service is supported on Windows 10 and above. The RD Service does not support the installed Windows version.", ToolTipIcon.Info);
-                downloadNotifyIcon.BalloonTipClosed += (sender, e) =>
+                NotifyIcon notifyIcon = new NotifyIcon();
+                notifyIcon.Visible = true;
+                notifyIcon.Icon = SystemIcons.Information;
+                notifyIcon.ShowBalloonTip(60000, "Ixveren Aratek A600 RD Service", "The RD Service is supported on Windows 10 and above. The RD Service does not support the installed Windows version.", ToolTipIcon.Info);
+                notifyIcon.BalloonTipClosed += (sender, e) =>
                 {
                     var thisIcon = (NotifyIcon)sender;
                     thisIcon.Visible = false;
                     thisIcon.Dispose();
                 };
-                Task.Delay(60000).ContinueWith(task => downloadNotifyIcon.Dispose());
+                Task.Delay(60000).ContinueWith(task => notifyIcon.Dispose());
             }
             catch (Exception ex)
             {
@@ -1061,17 +1061,17 @@ namespace VELLENO.WIN._002
         {
             try
             {
-                NotifyIcon downloadNotifyIcon = new NotifyIcon();
-                downloadNotifyIcon.Visible = true;
-                downloadNotifyIcon.Icon = SystemIcons.Information;
-                downloadNotifyIcon.ShowBalloonTip(30000, "Ixveren Aratek A600 RD Service", "Devcie is not registered. Please Contact Ixveren Support Team.", ToolTipIcon.Info);
-                downloadNotifyIcon.BalloonTipClosed += (sender, e) =>
+                NotifyIcon notifyIcon = new NotifyIcon();
+                notifyIcon.Visible = true;
+                notifyIcon.Icon = SystemIcons.Information;
+                notifyIcon.ShowBalloonTip(30000, "Ixveren Aratek A600 RD Service", "Devcie is not registered. Please Contact Ixveren Support Team.", ToolTipIcon.Info);
+                notifyIcon.BalloonTipClosed += (sender, e) =>
                 {
                     var thisIcon = (NotifyIcon)sender;
                     thisIcon.Visible = false;
                     thisIcon.Dispose();
                 };                
-                Task.Delay(30000).ContinueWith(task => downloadNotifyIcon.Dispose());
+                Task.Delay(30000).ContinueWith(task => notifyIcon.Dispose());
             }
             catch (Exception ex)
             {
@@ -1096,17 +1096,17 @@ namespace VELLENO.WIN._002
         {
             try
             {
-                NotifyIcon downloadNotifyIcon = new NotifyIcon();
-                downloadNotifyIcon.Visible = true;
-                downloadNotifyIcon.Icon = SystemIcons.Information;
-                downloadNotifyIcon.ShowBalloonTip(60000, "Ixveren Aratek A600 RD Service", "Time Zone is not correct, change the Time Zone to IST", ToolTipIcon.Error);
-                downloadNotifyIcon.BalloonTipClosed += (sender, e) =>
+                NotifyIcon notifyIcon = new NotifyIcon();
+                notifyIcon.Visible = true;
+                notifyIcon.Icon = SystemIcons.Information;
+                notifyIcon.ShowBalloonTip(60000, "Ixveren Aratek A600 RD Service", "Time Zone is not correct, change the Time Zone to IST", ToolTipIcon.Error);
+                notifyIcon.BalloonTipClosed += (sender, e) =>
                 {
                     var thisIcon = (NotifyIcon)sender;
                     thisIcon.Visible = false;
                     thisIcon.Dispose();
                 };
-                Task.Delay(60000).ContinueWith(task => downloadNotifyIcon.Dispose());
+                Task.Delay(60000).ContinueWith(task => notifyIcon.Dispose());
             }
             catch (Exception ex)
             {
