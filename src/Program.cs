@@ -46,7 +46,7 @@ namespace VELLENO.WIN._002
 
             // GetOSVersion yields null or an empty 0.0 version when kernel32 cannot be read. Both
             // fail this check, so an unreadable version counts as unsupported.
-            if (sysVersion == null || Convert.ToInt32(sysVersion.Major.ToString()) < 10)
+            if (sysVersion == null || sysVersion.Major < 10)
             {
                 NotifyUserForOSNotSupported();
                 return;
@@ -407,7 +407,6 @@ namespace VELLENO.WIN._002
             }
             else if (initRes == -5)
             {
-                rdServerResult = -1;
                 //Try again to Start rd server
                 rdServerResult = StartRDServer();
                 // Any result other than -1 or -5 means the server started, so the device is
@@ -429,7 +428,6 @@ namespace VELLENO.WIN._002
             }
             else if(initRes == -10)
             {
-                rdServerResult = -1;
                 //Try again to Start rd server
                 rdServerResult = StartRDServer();
                 if (rdServerResult != -1 && rdServerResult != -5)
@@ -449,7 +447,6 @@ namespace VELLENO.WIN._002
             }
             else
             {
-                rdServerResult = -1;
                 rdServerResult = StartRDServer();
                 // -1 or -5 from Start_RDservice ends this thread. The watcher stays alive only
                 // through its WMI subscriptions.
@@ -491,7 +488,6 @@ namespace VELLENO.WIN._002
             int nextAction = -5;
             try
             {
-                string dllPath = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "RefDll");
                 nextAction = Helper.Initialize_process("Aratek_A600");
                 log.Info("Return from Initialize_process : " + nextAction);
             }
@@ -601,8 +597,7 @@ namespace VELLENO.WIN._002
                             restartInit = true;
                             break;
                         case "NO_ACTION_NECESSARY":
-                            int forceUpdateStatus = 0;
-                            forceUpdateStatus = DoUIDAICertForceUpdate();
+                            int forceUpdateStatus = DoUIDAICertForceUpdate();
                             // A nonzero force-update status repeats this case every 5 seconds
                             // until it returns 0.
                             if (forceUpdateStatus != 0)
@@ -695,7 +690,6 @@ namespace VELLENO.WIN._002
         public static string DoKeyRotation()
         {
             string next_Action = string.Empty;
-            string nextRotation = string.Empty;
 
             // Both 100-byte buffers are freed in finally. Only next_a is read.
             IntPtr next_a = Marshal.AllocHGlobal(100);
@@ -724,7 +718,6 @@ namespace VELLENO.WIN._002
         {
             IntPtr next_a = Marshal.AllocHGlobal(100);
             string next_Action = string.Empty;
-            string nextRotation = string.Empty;
 
 
             try
